@@ -113,6 +113,10 @@ namespace SELTERO.Addin.Services
 
         public string LicenseServerUrl { get; private set; }
         public string LicenseKey { get; private set; }
+        public string ProxyUrl { get; private set; }
+
+        /// <summary>Active skill keys, as stored; SkillCatalog.ValidKeys filters them.</summary>
+        public List<string> Skills { get; private set; }
 
         /// <summary>Bearer secret: the API key, or empty when none is set.</summary>
         public string AuthSecret => ApiKey ?? "";
@@ -184,6 +188,8 @@ namespace SELTERO.Addin.Services
                 ApiKeyFromEmbedded = embeddedInUse,
                 LicenseServerUrl = CfgStr("license_server_url") ?? "https://api.license-server.example",
                 LicenseKey = CfgStr("license_key") ?? "",
+                ProxyUrl = CfgStr("proxy_url"),
+                Skills = new List<string>((CfgStr("skills") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)),
                 WindowOwned = CfgBool("window_owned", true),
                 SoftwareRender = CfgBool("software_render", false),
                 Heartbeat = CfgBool("heartbeat", false)
@@ -224,6 +230,12 @@ namespace SELTERO.Addin.Services
             if (string.IsNullOrWhiteSpace(model)) return;
             Model = model.Trim();
             Persist("model", Model);
+        }
+
+        public void SetSkills(IEnumerable<string> keys)
+        {
+            Skills = new List<string>(keys);
+            Persist("skills", string.Join(",", Skills));
         }
 
         /// <summary>

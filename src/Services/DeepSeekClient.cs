@@ -47,6 +47,9 @@ namespace SELTERO.Addin.Services
 
         public DeepSeekClient(Config cfg) => _cfg = cfg;
 
+        /// <summary>Appended to the system prompt that Send builds (the active skills' section).</summary>
+        public string SystemExtra { get; set; }
+
         // One attempt to a full chat-completions URL with a given bearer. Throws on
         // network failure; returns (status, body) otherwise (4xx/5xx are NOT thrown).
         // The JSON body is always sent as UTF-8.
@@ -118,7 +121,7 @@ namespace SELTERO.Addin.Services
                     if (chunk == null) continue;
 
                     // A later usage object replaces an earlier one; the last one seen is kept.
-                    if (chunk["usage"] is JsonObject u) finalUsage = u;
+                    if (chunk["usage"] is JsonObject u) finalUsage = (JsonObject)u.DeepClone();
 
                     var choices = chunk["choices"] as JsonArray;
                     if (choices == null || choices.Count == 0) continue;
@@ -215,7 +218,7 @@ namespace SELTERO.Addin.Services
             // The license key takes priority even when a fallback key is given; with neither, an
             // empty bearer is sent.
             var bearer = _cfg.LicenseKey ?? fallbackApiKey ?? "";
-            using var request = new HttpRequestMessage(HttpMethod.Post, ProxyFallbackUrl);
+            using var request = new HttpRequestMessage(HttpMethod.Post, _cfg.ProxyUrl ?? ProxyFallbackUrl);
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bearer);
             request.Headers.TryAddWithoutValidation("X-Machine-Id", TrialService.GetMachineIdPublic());
             request.Content = new StringContent(requestBody, System.Text.Encoding.UTF8, "application/json");
@@ -449,7 +452,7 @@ namespace SELTERO.Addin.Services
 
         public JsonObject Send(JsonArray messages, JsonArray tools, bool writeMode, System.Threading.CancellationToken cancel = default, Action<string> onReasoning = null)
         {
-            var systemText = ToolSchemas.SystemPrompt + (writeMode
+            var systemText = ToolSchemas.SystemPrompt + SystemExtra + (writeMode
                 ? "\n\nWrite mode ON. Prefer create_box for placeholders (no family needed). For anything else, use run_revit_csharp (C# Revit API). State what you will do before bulk/destructive changes. Read first, then act."
                 : "\n\nWrite mode OFF. You CAN call write tools — the user will be asked to confirm. Do not refuse to make changes. Call the tool and let the dialog handle it.");
 
