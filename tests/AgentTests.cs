@@ -40,7 +40,7 @@ public class AgentTests
         Assert.Contains("Level 2", answer);
         Assert.Contains("9.8425", answer);
         Assert.Contains(reasoning, r => r.Contains("calling list_levels"));
-        Assert.Equal(true, (bool)TestEnv.LastRequest["stream"]);
+        Assert.True((bool)TestEnv.LastRequest["stream"]);
     }
 
     [Fact]
@@ -95,6 +95,8 @@ public class AgentTests
     {
         var env = new TestEnv(new JsonObject { ["heartbeat"] = "true" }).WithModel();
         var agent = env.Agent(writeMode: true);
+        var beats = new List<string>();
+        env.Api.OnHeartbeat = beats.Add;
         string code = "System.Threading.Thread.Sleep(1500); var n = new FilteredElementCollector(Doc).OfClass(typeof(Level)).GetElementCount(); Console.WriteLine(\\\"levels \\\" + n); OUT = n;";
         string answer = agent.Ask(TestEnv.Question(
             "run_revit_csharp {\"code\": \"" + code + "\", \"description\": \"Count levels\"}"), default);
@@ -103,6 +105,7 @@ public class AgentTests
         Assert.Contains("levels 2", answer);
         Assert.Contains("state=", File.ReadAllText(Path.Combine(Config.AppDataDir, "script_watchdog.log")));
         Assert.Null(RoslynRunner.ConsoleOverride);
+        Assert.Contains(beats, b => b.StartsWith("Script 00:0"));
 
         agent.Ask(TestEnv.Question("get_model_info"), default);
         Assert.Contains("\"Count levels\"", TestEnv.SystemPrompt(TestEnv.LastRequest));

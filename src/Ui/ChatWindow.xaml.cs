@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using NAudio.Utils;
 using NAudio.Wave;
 using SELTERO.Addin.Services;
@@ -31,7 +29,7 @@ namespace SELTERO.Addin.Ui
         private MemoryStream _wav;
         private WaveFileWriter _wavWriter;
 
-        public ChatWindow(UIDocument uidoc, Document doc, RevitApiHandler api)
+        public ChatWindow(Autodesk.Revit.UI.UIDocument uidoc, Autodesk.Revit.DB.Document doc, RevitApiHandler api)
         {
             InitializeComponent();
             _api = api;
@@ -46,7 +44,7 @@ namespace SELTERO.Addin.Ui
                     reasoning_text.Visibility = Visibility.Visible;
                     reasoning_text.Text += text;
                 }),
-                OnToolResult = (name, input, result) => Ui(() => AddBubble("Tool", $"{name} {Clip(input.ToJsonString(), 200)}\n-> {Clip(result.ToJsonString(), 300)}")),
+                OnToolResult = (name, input, result) => Ui(() => AddBubble("Tool", $"{name} {Short(input.ToJsonString(), 200)}\n-> {Short(result.ToJsonString(), 300)}")),
             };
             _api.OnHeartbeat = line => Ui(() => { _heartbeat = line; UpdateStatus(); });
 
@@ -63,7 +61,7 @@ namespace SELTERO.Addin.Ui
 
         private void Ui(Action action) => Dispatcher.BeginInvoke(action);
 
-        private static string Clip(string s, int n) => s.Length <= n ? s : s.Substring(0, n) + "...";
+        private static string Short(string s, int n) => s.Length <= n ? s : s.Substring(0, n) + "...";
 
         // ---- conversation ----
 
@@ -99,7 +97,7 @@ namespace SELTERO.Addin.Ui
                     string type = b["type"]?.GetValue<string>();
                     if (type == "text") AddBubble(who, b["text"]?.GetValue<string>() ?? "");
                     else if (type == "image") AddBubble(who, "[image]");
-                    else if (type == "tool_use") AddBubble("Tool", b["name"]?.GetValue<string>() + " " + Clip(b["input"]?.ToJsonString() ?? "", 200));
+                    else if (type == "tool_use") AddBubble("Tool", b["name"]?.GetValue<string>() + " " + Short(b["input"]?.ToJsonString() ?? "", 200));
                 }
             }
         }
@@ -147,7 +145,7 @@ namespace SELTERO.Addin.Ui
                         if (accept)
                         {
                             _agent.CompactIntoNewChat();
-                            Ui(() => { ShowConversation(); RefreshSessions(); });
+                            Dispatcher.Invoke(() => { ShowConversation(); RefreshSessions(); });
                         }
                         else _agent.DeclineNewChat();
                     }
@@ -185,6 +183,7 @@ namespace SELTERO.Addin.Ui
 
         private void OnNewChat(object sender, RoutedEventArgs e)
         {
+            if (_cts != null) return;
             _agent.NewChat();
             ShowConversation();
             RefreshSessions();
