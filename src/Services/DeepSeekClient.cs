@@ -453,8 +453,8 @@ namespace SELTERO.Addin.Services
         public JsonObject Send(JsonArray messages, JsonArray tools, bool writeMode, System.Threading.CancellationToken cancel = default, Action<string> onReasoning = null)
         {
             var systemText = ToolSchemas.SystemPrompt + SystemExtra + (writeMode
-                ? "\n\nWrite mode ON. Prefer create_box for placeholders (no family needed). For anything else, use run_revit_csharp (C# Revit API). State what you will do before bulk/destructive changes. Read first, then act."
-                : "\n\nWrite mode OFF. You CAN call write tools — the user will be asked to confirm. Do not refuse to make changes. Call the tool and let the dialog handle it.");
+                ? ToolSchemas.WritePromptSuffix
+                : ToolSchemas.WritePromptReadMode);
 
             var oaiMessages = BuildOpenAIMessages(messages, systemText);
             var oaiTools = BuildOpenAITools(tools);
@@ -468,13 +468,13 @@ namespace SELTERO.Addin.Services
             // Image detection runs on the Anthropic-shape input, since image blocks no longer have
             // type "image" after conversion.
             string primaryModel = hasImages
-                ? "deepseek-v4-flash-vision-exp"
-                : (writeMode ? _cfg.Model : "deepseek-v4-flash");
+                ? Config.DefaultVisionModel
+                : (writeMode ? _cfg.Model : Config.DefaultReadModel);
 
             var reqObj = new JsonObject
             {
                 ["model"] = primaryModel,
-                ["max_tokens"] = peakNow ? 4096 : 8192,
+                ["max_tokens"] = peakNow ? Config.PeakMaxTokens : Config.MaxTokens,
                 ["messages"] = oaiMessages
             };
             // Low reasoning effort in read mode or at peak hours, but never on vision
