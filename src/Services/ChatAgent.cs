@@ -43,12 +43,16 @@ public class ChatAgent
                 $"The trial allows {UsageTracker.DailyQuestionLimit} questions a day. Activate a license or ask again tomorrow.");
         int before = Messages.Count;
         UsageTracker.RecordQuestion();
-        Session.Title ??= Clip(blocks.OfType<JsonObject>().Select(b => b["text"]?.GetValue<string>()).FirstOrDefault(t => t != null) ?? "Chat", 60);
-        Messages.Add(new JsonObject { ["role"] = "user", ["content"] = blocks });
+        var question = new JsonObject { ["role"] = "user", ["content"] = blocks };
+        string text = ContextAdvisor.UserText(question);
+        Session.Title ??= Clip(text.Length > 0 ? text : "Chat", 60);
+        Messages.Add(question);
         var answer = new List<string>();
         try
         {
-            _client.SystemExtra = SkillCatalog.Section(_cfg.Skills, _api.PresentCategories(), SkillMemory.Load());
+            // The model is asked for its categories only when a skill is active.
+            List<string> skills = SkillCatalog.ValidKeys(_cfg.Skills);
+            _client.SystemExtra = skills.Count == 0 ? "" : SkillCatalog.Section(skills, _api.PresentCategories(), SkillMemory.Load());
             while (true)
             {
                 JsonObject reply = _client.Send(Messages, ToolSchemas.BuildTools(WriteMode), WriteMode, cancel, OnReasoning);
@@ -176,9 +180,7 @@ public class ChatAgent
     public List<string> CandidateNotes()
     {
         var asked = Messages.OfType<JsonObject>().Where(m => m["role"]?.GetValue<string>() == "user")
-            .SelectMany(m => m["content"] is JsonArray a
-                ? a.OfType<JsonObject>().Where(b => b["type"]?.GetValue<string>() == "text").Select(b => b["text"]?.GetValue<string>() ?? "")
-                : new[] { m["content"]?.GetValue<string>() ?? "" })
+            .Select(ContextAdvisor.UserText)
             .Where(t => t.Length > 0 && !t.StartsWith(ContextAdvisor.SummaryMarker));
         string prompt = "List the lasting preferences for working in Revit that these requests show, one short line each, nothing else.\n\n"
                         + string.Join("\n", asked.Select(t => Clip(t.Replace('\n', ' '), 200)));

@@ -166,7 +166,7 @@ namespace SELTERO.Addin.Services
             return Regex.Replace(title!, @"\s*\(\d+\)\s*$", "").Trim();
         }
 
-        private static string UserText(JsonObject msg)
+        internal static string UserText(JsonObject msg)
         {
             JsonNode? content = msg["content"];
             if (content is JsonValue jv) return jv.GetValue<string>() ?? "";
