@@ -65,13 +65,14 @@ namespace SELTERO.Addin.Ui
 
         // ---- conversation ----
 
+        private static readonly Dictionary<string, Color> BubbleColors = new Dictionary<string, Color>
+        {
+            ["You"] = Color.FromRgb(0xE3, 0xEE, 0xFB), ["Assistant"] = Color.FromRgb(0xF4, 0xF4, 0xF4),
+            ["Tool"] = Color.FromRgb(0xFF, 0xF8, 0xE1), ["Error"] = Color.FromRgb(0xFD, 0xE2, 0xE2),
+        };
+
         private void AddBubble(string who, string text)
         {
-            var colors = new Dictionary<string, Color>
-            {
-                ["You"] = Color.FromRgb(0xE3, 0xEE, 0xFB), ["Assistant"] = Color.FromRgb(0xF4, 0xF4, 0xF4),
-                ["Tool"] = Color.FromRgb(0xFF, 0xF8, 0xE1), ["Error"] = Color.FromRgb(0xFD, 0xE2, 0xE2),
-            };
             messages_panel.Children.Add(new TextBox
             {
                 Text = who + ": " + text,
@@ -80,7 +81,7 @@ namespace SELTERO.Addin.Ui
                 BorderThickness = new Thickness(0),
                 Padding = new Thickness(6),
                 Margin = new Thickness(0, 0, 0, 6),
-                Background = new SolidColorBrush(colors.TryGetValue(who, out Color c) ? c : Colors.White),
+                Background = new SolidColorBrush(BubbleColors.TryGetValue(who, out Color c) ? c : Colors.White),
             });
             conversation_scroll.ScrollToEnd();
         }

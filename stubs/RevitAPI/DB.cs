@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId(long id) { Value = id; }
         public ElementId(BuiltInCategory category) { Value = (long)category; }
-        public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public long Value { get; }
         public int IntegerValue => (int)Value;
         public override bool Equals(object obj) => obj is ElementId o && o.Value == Value;
@@ -34,13 +33,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
     }
 
-    public class ElementSet : IEnumerable<Element>
-    {
-        private readonly List<Element> _items = new List<Element>();
-        public void Insert(Element e) => _items.Add(e);
-        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public class ElementSet { }
 
     public class Category
     {
@@ -330,12 +323,10 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document _doc;
-        private readonly string _name;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         internal readonly List<Action> Undo = new List<Action>();
 
-        public Transaction(Document document, string name) { _doc = document; _name = name; }
-        public string GetName() => _name;
+        public Transaction(Document document, string name) { _doc = document; }
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
 
@@ -433,7 +424,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing }
+    public enum StructuralType { NonStructural, Beam, Column }
 }
 
 namespace Autodesk.Revit.Creation

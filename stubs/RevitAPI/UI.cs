@@ -89,7 +89,6 @@ namespace Autodesk.Revit.UI
             return ExternalEventRequest.Accepted;
         }
 
-        public void Dispose() { }
     }
 
     public static class TaskDialog
