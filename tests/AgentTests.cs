@@ -142,9 +142,11 @@ public class AgentTests
     [Fact]
     public void AServerErrorGivesTheClientsMessageAndLeavesTheConversationUnchanged()
     {
-        var env = new TestEnv(new JsonObject { ["model"] = "no-such-model" }).WithModel();
+        var env = new TestEnv(new JsonObject { ["model"] = "no-such-model", ["proxy_url"] = TestEnv.Model.Url + "/v1/chat/completions" }).WithModel();
+        Environment.SetEnvironmentVariable("DEEPSEEK_BASE_URL", TestEnv.Closed);
         var agent = env.Agent();
-        agent.Ask(TestEnv.Question("get_model_info"), default);
+        // The endpoint is unreachable: the relay answers, so the fallback key reached it.
+        Assert.StartsWith("Results:\nget_model_info: {\"title\":\"Sample", agent.Ask(TestEnv.Question("get_model_info"), default));
         string before = agent.Messages.ToJsonString();
         agent.WriteMode = true;
 

@@ -215,9 +215,9 @@ namespace SELTERO.Addin.Services
         // present, otherwise with the given fallback key, and sends the machine id.
         private (int status, string text) SendViaProxy(string requestBody, string fallbackApiKey, System.Threading.CancellationToken cancel)
         {
-            // The license key takes priority even when a fallback key is given; with neither, an
+            // A non-empty license key takes priority over the fallback key; with neither, an
             // empty bearer is sent.
-            var bearer = _cfg.LicenseKey ?? fallbackApiKey ?? "";
+            var bearer = string.IsNullOrEmpty(_cfg.LicenseKey) ? fallbackApiKey ?? "" : _cfg.LicenseKey;
             using var request = new HttpRequestMessage(HttpMethod.Post, _cfg.ProxyUrl ?? ProxyFallbackUrl);
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bearer);
             request.Headers.TryAddWithoutValidation("X-Machine-Id", TrialService.GetMachineIdPublic());
@@ -512,11 +512,8 @@ namespace SELTERO.Addin.Services
                 // The proxy is always called without streaming, so onReasoning gets nothing on
                 // this tier.
                 var (status2, text2) = SendViaProxy(body, relayKey, cancel);
-                // Unlike TrySend, this does not reject an error-shaped result; ParseResponse
-                // returns an error object rather than null for failures, so a failed proxy reply
-                // is returned to the caller instead of falling through.
                 var result3 = ParseResponse(status2, text2);
-                if (result3 != null)
+                if (result3 != null && result3["type"]?.GetValue<string>() != "error")
                 {
                     AddinLog.Info($"tier={"proxy"} ok status={status2} in {sw.ElapsedMilliseconds}ms");
                     return result3;
