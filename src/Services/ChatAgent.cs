@@ -45,7 +45,7 @@ public class ChatAgent
         UsageTracker.RecordQuestion();
         var question = new JsonObject { ["role"] = "user", ["content"] = blocks };
         string text = ContextAdvisor.UserText(question);
-        Session.Title ??= Clip(text.Length > 0 ? text : "Chat", 60);
+        Session.Title ??= ContextAdvisor.Clip(text.Length > 0 ? text : "Chat", 60);
         Messages.Add(question);
         var answer = new List<string>();
         try
@@ -183,10 +183,8 @@ public class ChatAgent
             .Select(ContextAdvisor.UserText)
             .Where(t => t.Length > 0 && !t.StartsWith(ContextAdvisor.SummaryMarker));
         string prompt = "List the lasting preferences for working in Revit that these requests show, one short line each, nothing else.\n\n"
-                        + string.Join("\n", asked.Select(t => Clip(t.Replace('\n', ' '), 200)));
+                        + string.Join("\n", asked.Select(t => ContextAdvisor.Clip(t.Replace('\n', ' '), 200)));
         return (_client.SimpleText(prompt, 400) ?? "").Split('\n')
             .Select(l => l.Trim().TrimStart('-', '*', ' ')).Where(l => l.Length > 0).ToList();
     }
-
-    private static string Clip(string s, int n) => s.Length <= n ? s : s.Substring(0, n) + "...";
 }

@@ -184,7 +184,7 @@ namespace SELTERO.Addin.Services
             }
             return null;
         }
-        private static string Clip(string? s, int n)
+        internal static string Clip(string? s, int n)
         {
             if (string.IsNullOrEmpty(s)) return "";
             return s!.Length <= n ? s : s.Substring(0, n) + "...";

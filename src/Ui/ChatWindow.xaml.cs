@@ -44,7 +44,7 @@ namespace SELTERO.Addin.Ui
                     reasoning_text.Visibility = Visibility.Visible;
                     reasoning_text.Text += text;
                 }),
-                OnToolResult = (name, input, result) => Ui(() => AddBubble("Tool", $"{name} {Short(input.ToJsonString(), 200)}\n-> {Short(result.ToJsonString(), 300)}")),
+                OnToolResult = (name, input, result) => Ui(() => AddBubble("Tool", $"{name} {ContextAdvisor.Clip(input.ToJsonString(), 200)}\n-> {ContextAdvisor.Clip(result.ToJsonString(), 300)}")),
             };
             _api.OnHeartbeat = line => Ui(() => { _heartbeat = line; UpdateStatus(); });
 
@@ -60,8 +60,6 @@ namespace SELTERO.Addin.Ui
         }
 
         private void Ui(Action action) => Dispatcher.BeginInvoke(action);
-
-        private static string Short(string s, int n) => s.Length <= n ? s : s.Substring(0, n) + "...";
 
         // ---- conversation ----
 
@@ -98,7 +96,7 @@ namespace SELTERO.Addin.Ui
                     string type = b["type"]?.GetValue<string>();
                     if (type == "text") AddBubble(who, b["text"]?.GetValue<string>() ?? "");
                     else if (type == "image") AddBubble(who, "[image]");
-                    else if (type == "tool_use") AddBubble("Tool", b["name"]?.GetValue<string>() + " " + Short(b["input"]?.ToJsonString() ?? "", 200));
+                    else if (type == "tool_use") AddBubble("Tool", b["name"]?.GetValue<string>() + " " + ContextAdvisor.Clip(b["input"]?.ToJsonString() ?? "", 200));
                 }
             }
         }
