@@ -155,7 +155,7 @@ namespace SELTERO.Addin.Services
             bool CfgBool(string key, bool def)
             {
                 if (cfg != null && cfg.TryGetPropertyValue(key, out var node) && node != null
-                    && bool.TryParse(node.GetValue<string>(), out bool v)) return v;
+                    && bool.TryParse(node.ToString(), out bool v)) return v;
                 return def;
             }
 
