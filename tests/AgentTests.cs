@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using SELTERO.Addin.Services;
@@ -140,7 +141,7 @@ public class AgentTests
     }
 
     [Fact]
-    public void AServerErrorGivesTheClientsMessageAndLeavesTheConversationUnchanged()
+    public async Task AServerErrorGivesTheClientsMessageAndLeavesTheConversationUnchanged()
     {
         var env = new TestEnv(new JsonObject { ["model"] = "no-such-model", ["proxy_url"] = TestEnv.Model.Url + "/v1/chat/completions" }).WithModel();
         Environment.SetEnvironmentVariable("DEEPSEEK_BASE_URL", TestEnv.Closed);
@@ -153,16 +154,39 @@ public class AgentTests
         var ex = Assert.Throws<InvalidOperationException>(() => agent.Ask(TestEnv.Question("get_model_info"), default));
         Assert.Equal("The AI service is temporarily unreachable. Check your internet connection, then resend this message.", ex.Message);
         Assert.Equal(before, agent.Messages.ToJsonString());
+
+        // An endpoint that stalls, streamed or not, times out to the relay instead of hanging or counting as a cancel.
+        FieldInfo http = typeof(DeepSeekClient).GetField("Http", BindingFlags.NonPublic | BindingFlags.Static);
+        object standard = http.GetValue(null);
+        http.SetValue(null, new HttpClient { Timeout = TimeSpan.FromSeconds(1) });
+        try
+        {
+            Environment.SetEnvironmentVariable("DEEPSEEK_BASE_URL", TestEnv.Stalling());
+            var streamed = env.Agent();
+            streamed.OnReasoning = _ => { };
+            Assert.Contains("Level 2", await Task.Run(() => streamed.Ask(TestEnv.Question("list_levels"), default)).WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Contains("Level 2", await Task.Run(() => env.Agent().Ask(TestEnv.Question("list_levels"), default)).WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally { http.SetValue(null, standard); }
     }
 
     [Fact]
-    public void ACancelledRequestLeavesTheConversationUnchanged()
+    public async Task ACancelledRequestLeavesTheConversationUnchanged()
     {
         var env = new TestEnv().WithModel();
         var agent = env.Agent();
         Assert.ThrowsAny<OperationCanceledException>(() =>
             agent.Ask(TestEnv.Question("get_categories"), new CancellationToken(true)));
         Assert.Empty(agent.Messages);
+
+        // A stream that stalls midway still ends at the cancel.
+        Environment.SetEnvironmentVariable("DEEPSEEK_BASE_URL", TestEnv.Stalling());
+        var stalled = env.Agent();
+        stalled.OnReasoning = _ => { };
+        var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            Task.Run(() => stalled.Ask(TestEnv.Question("get_categories"), cancel)).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Empty(stalled.Messages);
     }
 
     [Fact]

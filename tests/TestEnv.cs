@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.ApplicationServices;
@@ -75,6 +77,25 @@ public sealed class TestEnv
 
     /// <summary>The last request the model stand-in received.</summary>
     public static JsonObject LastRequest => Model.Requests.Last();
+
+    private static readonly List<TcpClient> Held = new List<TcpClient>();
+
+    /// <summary>An endpoint that answers every request with the head of a stream and one event, then stalls.</summary>
+    public static string Stalling()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient client = await listener.AcceptTcpClientAsync();
+                lock (Held) Held.Add(client);
+                await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Type: text/event-stream\r\n\r\ndata: {}\n\n"u8.ToArray());
+            }
+        });
+        return "http://" + listener.LocalEndpoint;
+    }
 
     public static string SystemPrompt(JsonObject request) => (string)request["messages"][0]["content"];
 }

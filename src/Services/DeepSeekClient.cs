@@ -99,14 +99,16 @@ namespace SELTERO.Addin.Services
             string finalFinish = null;
             JsonObject finalUsage = null;
 
+            // The client's timeout covers only the headers here, so the reads get it too; a stalled
+            // read ends at the user's cancel or at the timeout.
+            using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancel))
             using (var stream = resp.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
             using (var reader = new StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
             {
+                timeout.CancelAfter(Http.Timeout);
                 string line;
-                while ((line = reader.ReadLine()) != null)
+                while ((line = reader.ReadLineAsync(timeout.Token).AsTask().GetAwaiter().GetResult()) != null)
                 {
-                    // Cancellation is checked once per line, so a blocked ReadLine only notices it
-                    // when the next line arrives.
                     if (cancel.IsCancellationRequested) throw new OperationCanceledException(cancel);
                     if (string.IsNullOrEmpty(line)) continue;
                     if (!line.StartsWith("data:")) continue;
@@ -571,7 +573,8 @@ namespace SELTERO.Addin.Services
                 AddinLog.Error($"tier={tier} connection error in {sw.ElapsedMilliseconds}ms: {hex.Message}");
                 return null;
             }
-            catch (System.OperationCanceledException) { throw; } // honor user cancel
+            // Honor the user's cancel; a timeout fails this tier like any other error.
+            catch (System.OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 AddinLog.Error($"tier={tier} unexpected error in {sw.ElapsedMilliseconds}ms: {ex.Message}");
