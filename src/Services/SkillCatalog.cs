@@ -208,8 +208,8 @@ namespace SELTERO.Addin.Services
         /// </summary>
         public static void LoadCustom()
         {
-            // The flag is set before reading, so a failed or partial load is not retried in this
-            // session; whatever was added before the failure stays.
+            // The flag is set before reading and cleared again when reading fails, so a later call
+            // reads the file again before a save could rewrite it from a partial list.
             if (_customLoaded)
             {
                 return;
@@ -233,11 +233,11 @@ namespace SELTERO.Addin.Services
                 var taken = new HashSet<string>(BuiltIn.Select(s => s.Key));
                 foreach (var entry in arr.OfType<JsonObject>())
                 {
-                    // A non-string "key" or "label" makes GetValue throw, which lands in the catch
-                    // and stops reading the rest of the file.
-                    string key = (entry["key"] as JsonValue)?.GetValue<string>();
-                    string label = (entry["label"] as JsonValue)?.GetValue<string>();
-                    string guidance = (entry["guidance"] as JsonValue)?.GetValue<string>() ?? "";
+                    // A number or bool is read as its JSON text, so one odd entry does not stop
+                    // reading the rest of the file.
+                    string key = JsonUtil.Str(entry, "key", null);
+                    string label = JsonUtil.Str(entry, "label", null);
+                    string guidance = JsonUtil.Str(entry, "guidance", null) ?? "";
                     if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(label))
                     {
                         continue;
@@ -260,7 +260,8 @@ namespace SELTERO.Addin.Services
             }
             catch
             {
-                // Corrupt catalog file is non-fatal; built-ins still load.
+                // Corrupt or locked catalog file is non-fatal; built-ins still load.
+                _customLoaded = false;
             }
             // Also runs after the catch, so skills read before a parse failure still become
             // visible.
