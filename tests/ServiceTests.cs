@@ -205,6 +205,16 @@ public class ServiceTests
         TestEnv.EmptyCaches();
         SkillCatalog.LoadCustom();
         Assert.Equal(new[] { "fire_safety_2" }, SkillCatalog.All.Where(s => SkillCatalog.IsCustom(s.Key)).Select(s => s.Key));
+
+        // A file that was locked at the first load, with a malformed entry, loses nothing at the next save.
+        File.WriteAllText(SkillCatalog.CustomSkillsPath, "[{\"key\":\"hvac\",\"label\":7},{\"key\":\"acoustics\",\"label\":\"Acoustics\"}]");
+        TestEnv.EmptyCaches();
+        using (new FileStream(SkillCatalog.CustomSkillsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) SkillCatalog.LoadCustom();
+        Assert.Equal("lighting", SkillCatalog.AddCustom("Lighting"));
+        TestEnv.EmptyCaches();
+        SkillCatalog.LoadCustom();
+        Assert.True(SkillCatalog.IsCustom("acoustics"));
+        Assert.True(SkillCatalog.IsCustom("lighting"));
     }
 
     [Fact]
@@ -224,9 +234,11 @@ public class ServiceTests
     [Fact]
     public void SettingsAreWrittenAndSurviveLoad()
     {
-        new TestEnv();
+        new TestEnv(new JsonObject { ["window_owned"] = false, ["heartbeat"] = true });
         Environment.SetEnvironmentVariable("DEEPSEEK_BASE_URL", null);
         var cfg = Config.Load();
+        Assert.False(cfg.WindowOwned);
+        Assert.True(cfg.Heartbeat);
         cfg.SetSkills(new[] { "structural", "fire_safety" });
         cfg.SetGateway("http://127.0.0.1:8700/", "gw-key", " deepseek-v4-flash ");
         var loaded = Config.Load();
