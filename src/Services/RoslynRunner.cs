@@ -103,8 +103,11 @@ public static class RoslynRunner
         {
             try
             {
-                var task = CSharpScript.RunAsync(code, BuildOptions(), globals, null, cts.Token);
-                task.GetAwaiter().GetResult();
+                // The script's own code never observes the token, so its run is aborted when it fires.
+#pragma warning disable SYSLIB0046
+                System.Runtime.ControlledExecution.Run(() =>
+                    CSharpScript.RunAsync(code, BuildOptions(), globals, null, cts.Token).GetAwaiter().GetResult(), cts.Token);
+#pragma warning restore SYSLIB0046
                 if (tx != null) { tx.Commit(); RefreshView(doc); }
             }
             catch (OperationCanceledException)
