@@ -100,6 +100,8 @@ namespace SELTERO.Addin.Commands
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
             t.Start();
+            // A second click reuses this window only once the thread has set _window.
+            while (_window == null && t.IsAlive) Thread.Sleep(10);
 
             return Result.Succeeded;
         }

@@ -26,8 +26,7 @@ public class ScriptConsole : TextWriter
         if (string.IsNullOrEmpty(value)) return;
         lock (_lock)
         {
-            _buf.Append(value);
-            if (value.IndexOf('\n') >= 0) FlushLineLocked();
+            foreach (char c in value) Write(c);
         }
     }
 

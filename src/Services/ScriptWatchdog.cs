@@ -22,7 +22,7 @@ public static class ScriptWatchdog
             while (running())
             {
                 Thread.Sleep(500);
-                double cpu = Process.GetCurrentProcess().TotalProcessorTime.TotalSeconds;
+                double cpu = proc.TotalProcessorTime.TotalSeconds;
                 double deltaCpu = cpu - lastCpu;
                 lastCpu = cpu;
                 int lines = console.LineCount;

@@ -106,10 +106,10 @@ public static class ToolSchemas
     {
         JsonArray tools = (JsonArray)JsonNode.Parse(ReadToolsJson)!;
         JsonArray writeTools = (JsonArray)JsonNode.Parse(WriteToolsJson)!;
-        for (int i = writeTools.Count - 1; i >= 0; i--)
+        while (writeTools.Count > 0)
         {
-            JsonNode tool = writeTools[i]!;
-            writeTools.RemoveAt(i);
+            JsonNode tool = writeTools[0]!;
+            writeTools.RemoveAt(0);
             tools.Add(tool);
         }
         // Mark cache_control on the last tool.

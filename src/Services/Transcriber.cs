@@ -50,7 +50,7 @@ namespace SELTERO.Addin.Services
                 req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
                 // Blocks the calling thread until the request finishes or the two-minute client
                 // timeout throws.
-                HttpResponseMessage resp = Http.SendAsync(req).GetAwaiter().GetResult();
+                using HttpResponseMessage resp = Http.SendAsync(req).GetAwaiter().GetResult();
                 string json = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 // The body is read before the status check so error text can go into the
                 // exception, cut to 800 characters.

@@ -81,7 +81,7 @@ public static class UsageTracker
 
     private static string FormatTokens(long n)
     {
-        if (n >= 100_000) return $"{n / 1_000_000.0:0.0}M";
+        if (n >= 1_000_000) return $"{n / 1_000_000.0:0.0}M";
         if (n >= 1_000) return $"{n / 1000.0:0.0}k";
         return n.ToString();
     }
