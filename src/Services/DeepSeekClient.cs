@@ -53,11 +53,11 @@ namespace SELTERO.Addin.Services
         // One attempt to a full chat-completions URL with a given bearer. Throws on
         // network failure; returns (status, body) otherwise (4xx/5xx are NOT thrown).
         // The JSON body is always sent as UTF-8.
-        private (int status, string text) SendHttp(string url, string apiKey, string requestBody, System.Threading.CancellationToken cancel)
+        private (int status, string text) SendHttp(string url, string apiKey, string requestBody, CancellationToken cancel)
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + apiKey);
-            request.Content = new StringContent(requestBody, System.Text.Encoding.UTF8, "application/json");
+            request.Content = new StringContent(requestBody, Encoding.UTF8, "application/json");
             var resp = Http.SendAsync(request, cancel).GetAwaiter().GetResult();
             var text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             return ((int)resp.StatusCode, text);
@@ -68,7 +68,7 @@ namespace SELTERO.Addin.Services
         /// The caller (TrySend/anywhere) receives the same synthesized JSON shape as a non-streaming
         /// response: { choices: [{ message: {...}, finish_reason: "..." }], usage: { ... } }.</summary>
         private (int status, string text) SendHttpStream(string url, string apiKey, string requestBody,
-            Action<string> onReasoning, System.Threading.CancellationToken cancel)
+            Action<string> onReasoning, CancellationToken cancel)
         {
             // A body that does not parse as an object is replaced by an empty object, which then
             // carries only the stream flags.
@@ -78,7 +78,7 @@ namespace SELTERO.Addin.Services
 
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + apiKey);
-            request.Content = new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
+            request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
             // ResponseHeadersRead lets the body be read line by line as it arrives instead of
             // buffered whole.
             var resp = Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel)
@@ -101,9 +101,9 @@ namespace SELTERO.Addin.Services
 
             // The client's timeout covers only the headers here, so the reads get it too; a stalled
             // read ends at the user's cancel or at the timeout.
-            using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancel))
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel))
             using (var stream = resp.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
-            using (var reader = new StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
+            using (var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
             {
                 timeout.CancelAfter(Http.Timeout);
                 string line;
@@ -181,13 +181,13 @@ namespace SELTERO.Addin.Services
             var msg = new JsonObject();
             if (finalContent.Length > 0) msg["content"] = finalContent.ToString();
 
-            var tc_arr = new JsonArray();
+            var toolCalls = new JsonArray();
             foreach (var t in finalToolCalls)
             {
                 // Slots that never received a function name are dropped, including padding slots
                 // created for a skipped index.
                 if (string.IsNullOrEmpty(t.Name)) continue;
-                tc_arr.Add(new JsonObject
+                toolCalls.Add(new JsonObject
                 {
                     ["id"] = t.Id ?? "",
                     ["type"] = "function",
@@ -198,7 +198,7 @@ namespace SELTERO.Addin.Services
                     }
                 });
             }
-            if (tc_arr.Count > 0) msg["tool_calls"] = tc_arr;
+            if (toolCalls.Count > 0) msg["tool_calls"] = toolCalls;
 
             var synthetic = new JsonObject
             {
@@ -215,7 +215,7 @@ namespace SELTERO.Addin.Services
 
         // Last-resort relay through the proxy. Authenticates with the license key when
         // present, otherwise with the given fallback key, and sends the machine id.
-        private (int status, string text) SendViaProxy(string requestBody, string fallbackApiKey, System.Threading.CancellationToken cancel)
+        private (int status, string text) SendViaProxy(string requestBody, string fallbackApiKey, CancellationToken cancel)
         {
             // A non-empty license key takes priority over the fallback key; with neither, an
             // empty bearer is sent.
@@ -223,7 +223,7 @@ namespace SELTERO.Addin.Services
             using var request = new HttpRequestMessage(HttpMethod.Post, _cfg.ProxyUrl ?? ProxyFallbackUrl);
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bearer);
             request.Headers.TryAddWithoutValidation("X-Machine-Id", TrialService.GetMachineIdPublic());
-            request.Content = new StringContent(requestBody, System.Text.Encoding.UTF8, "application/json");
+            request.Content = new StringContent(requestBody, Encoding.UTF8, "application/json");
             var resp = Http.SendAsync(request, cancel).GetAwaiter().GetResult();
             var text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             return ((int)resp.StatusCode, text);
@@ -346,10 +346,10 @@ namespace SELTERO.Addin.Services
                     }
                     // The assistant message is emitted even when it has neither text nor tool
                     // calls, for example when it held only thinking blocks.
-                    var oaioMsg = new JsonObject { ["role"] = "assistant" };
-                    if (texts.Count > 0) oaioMsg["content"] = string.Join("\n", texts);
-                    if (toolCalls.Count > 0) oaioMsg["tool_calls"] = toolCalls;
-                    arr.Add(oaioMsg);
+                    var oaiMsg = new JsonObject { ["role"] = "assistant" };
+                    if (texts.Count > 0) oaiMsg["content"] = string.Join("\n", texts);
+                    if (toolCalls.Count > 0) oaiMsg["tool_calls"] = toolCalls;
+                    arr.Add(oaiMsg);
                 }
             }
             return arr;
@@ -448,11 +448,11 @@ namespace SELTERO.Addin.Services
                 ["stop_reason"] = stopReason,
                 ["model"] = data["model"]?.GetValue<string>() ?? "",
                 ["reasoning"] = msg?["reasoning_content"]?.GetValue<string>() ?? "",
-                ["usage"] = data["usage"]?.DeepClone() as JsonNode ?? new JsonObject { ["total_tokens"] = 0 }
+                ["usage"] = data["usage"]?.DeepClone() ?? new JsonObject { ["total_tokens"] = 0 }
             };
         }
 
-        public JsonObject Send(JsonArray messages, JsonArray tools, bool writeMode, System.Threading.CancellationToken cancel = default, Action<string> onReasoning = null)
+        public JsonObject Send(JsonArray messages, JsonArray tools, bool writeMode, CancellationToken cancel = default, Action<string> onReasoning = null)
         {
             var systemText = ToolSchemas.SystemPrompt + SystemExtra + (writeMode
                 ? ToolSchemas.WritePromptSuffix
@@ -513,14 +513,14 @@ namespace SELTERO.Addin.Services
                 var relayKey = backupKey ?? apiKey;
                 // The proxy is always called without streaming, so onReasoning gets nothing on
                 // this tier.
-                var (status2, text2) = SendViaProxy(body, relayKey, cancel);
-                var result3 = ParseResponse(status2, text2);
-                if (result3 != null && result3["type"]?.GetValue<string>() != "error")
+                var (proxyStatus, proxyText) = SendViaProxy(body, relayKey, cancel);
+                var proxyResult = ParseResponse(proxyStatus, proxyText);
+                if (proxyResult != null && proxyResult["type"]?.GetValue<string>() != "error")
                 {
-                    AddinLog.Info($"tier={"proxy"} ok status={status2} in {sw.ElapsedMilliseconds}ms");
-                    return result3;
+                    AddinLog.Info($"tier=proxy ok status={proxyStatus} in {sw.ElapsedMilliseconds}ms");
+                    return proxyResult;
                 }
-                AddinLog.Error($"tier={"proxy"} failed status={status2} in {sw.ElapsedMilliseconds}ms");
+                AddinLog.Error($"tier=proxy failed status={proxyStatus} in {sw.ElapsedMilliseconds}ms");
             }
             catch (Exception ex)
             {
@@ -540,10 +540,10 @@ namespace SELTERO.Addin.Services
         // When onReasoning != null, uses streaming transport (SSE lines forwarded to the
         // callback) and returns a synthesized non-streaming-shaped JSON object. This gives
         // the user live feedback on the model's reasoning before the final answer.
-        private JsonObject TrySend(string tier, string bodyJson, string url, string apiKey, System.Threading.CancellationToken cancel, Action<string> onReasoning = null)
+        private JsonObject TrySend(string tier, string bodyJson, string url, string apiKey, CancellationToken cancel, Action<string> onReasoning = null)
         {
             // Time the call so logs reveal per-tier latency.
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             try
             {
                 (int status, string text) r = (onReasoning == null)
@@ -574,7 +574,7 @@ namespace SELTERO.Addin.Services
                 return null;
             }
             // Honor the user's cancel; a timeout fails this tier like any other error.
-            catch (System.OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 AddinLog.Error($"tier={tier} unexpected error in {sw.ElapsedMilliseconds}ms: {ex.Message}");
@@ -597,7 +597,7 @@ namespace SELTERO.Addin.Services
         /// <summary>Plain text-in / text-out completion on the primary endpoint.
         /// No tools, no images, low reasoning effort. Returns null on any failure.</summary>
         public string SimpleText(string prompt, int maxTokens,
-                                 System.Threading.CancellationToken cancel = default,
+                                 CancellationToken cancel = default,
                                  string model = null)
         {
             // Without credentials no request is made.
