@@ -67,8 +67,8 @@ namespace SELTERO.Addin.Services
             string raw;
             try
             {
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
-                raw = client.SimpleText(prompt, JudgeMaxTokens, cts.Token, "deepseek-v4-flash");
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                raw = client.SimpleText(prompt, JudgeMaxTokens, cts.Token, Config.DefaultReadModel);
             }
             catch { return (Verdict.Unknown, ""); }
 
@@ -124,8 +124,8 @@ namespace SELTERO.Addin.Services
             string? summary;
             try
             {
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
-                summary = client.SimpleText(prompt, CompactMaxTokens, cts.Token, "deepseek-v4-flash");
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                summary = client.SimpleText(prompt, CompactMaxTokens, cts.Token, Config.DefaultReadModel);
             }
             catch { summary = null; }
             // On timeout, exception or empty reply, fall back to a local summary built from up to
@@ -154,7 +154,7 @@ namespace SELTERO.Addin.Services
             // 3; digits too large for int give null.
             var m = Regex.Match(title!, @"\s*\((\d+)\)\s*$");
             if (!m.Success) return null;
-            return int.TryParse(m.Groups[1].Value, out int n) ? n : (int?)null;
+            return int.TryParse(m.Groups[1].Value, out int n) ? n : null;
         }
 
         public static string StripNumSuffix(string? title)

@@ -384,7 +384,7 @@ namespace SELTERO.Addin.Services
 
             var arr = new JsonArray();
             var rows = new List<(string Cat, string Fam, string Name, long Id, bool Active)>();
-            foreach (FamilySymbol sym in col.Cast<FamilySymbol>())
+            foreach (FamilySymbol sym in col)
             {
                 try
                 {

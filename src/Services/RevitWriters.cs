@@ -37,7 +37,7 @@ public static class RevitWriters
         if (param.IsReadOnly)
             return JsonUtil.Err("Parameter is read-only: " + paramName);
 
-        using var t = new Transaction(doc, "SELTERO: set " + @"""" + paramName + @"""");
+        using var t = new Transaction(doc, $"SELTERO: set \"{paramName}\"");
         t.Start();
         try
         {
@@ -203,7 +203,7 @@ public static class RevitWriters
                 string.Join(", ", BoxCategories.Keys.OrderBy(k => k)) + ".");
 
         double hx = length / 2.0, hy = width / 2.0;
-        var c = new[]
+        var corners = new[]
         {
             new XYZ(x - hx, y - hy, z),
             new XYZ(x + hx, y - hy, z),
@@ -221,7 +221,7 @@ public static class RevitWriters
             {
                 var loop = new CurveLoop();
                 for (int i = 0; i < 4; i++)
-                    loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
+                    loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
                 Solid solid = GeometryCreationUtilities.CreateExtrusionGeometry(
                     new List<CurveLoop> { loop }, XYZ.BasisZ, height);
                 var ds = DirectShape.CreateElement(doc, new ElementId(category));
@@ -265,21 +265,21 @@ public static class RevitWriters
             if (doc.GetElement(RevitReaders.ElemId(tid)) is FamilySymbol byId)
                 return byId;
         }
-        string title = JsonUtil.Str(args, "type_name", "") ?? "";
-        if (!string.IsNullOrEmpty(title))
+        string typeName = JsonUtil.Str(args, "type_name", "") ?? "";
+        if (!string.IsNullOrEmpty(typeName))
         {
             string? fam = null;
-            if (title.Contains(':'))
+            if (typeName.Contains(':'))
             {
-                var parts = title.Split(new[] { ':' }, 2);
+                var parts = typeName.Split(new[] { ':' }, 2);
                 fam = parts[0].Trim();
-                title = parts[1].Trim();
+                typeName = parts[1].Trim();
             }
-            foreach (FamilySymbol s in new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>())
+            foreach (FamilySymbol s in new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)))
             {
                 try
                 {
-                    if (RevitReaders.ElemName(s) == title)
+                    if (RevitReaders.ElemName(s) == typeName)
                     {
                         if (string.IsNullOrEmpty(fam) || RevitReaders.FamilyName(s) == fam)
                             return s;

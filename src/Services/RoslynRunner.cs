@@ -49,8 +49,8 @@ public static class RoslynRunner
         if (_options != null) return _options;
         var asms = AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location)).ToList();
-        asms.Add(typeof(Autodesk.Revit.DB.Document).Assembly);
-        asms.Add(typeof(Autodesk.Revit.UI.UIDocument).Assembly);
+        asms.Add(typeof(Document).Assembly);
+        asms.Add(typeof(UIDocument).Assembly);
         asms.Add(typeof(object).Assembly);
         _options = ScriptOptions.Default
             .WithReferences(asms.Distinct())
@@ -99,7 +99,7 @@ public static class RoslynRunner
 
         string? error = null, trace = null;
         const int maxSeconds = 600;
-        using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(maxSeconds)))
+        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(maxSeconds)))
         {
             try
             {
