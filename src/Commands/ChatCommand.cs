@@ -63,9 +63,9 @@ namespace SELTERO.Addin.Commands
             {
                 try
                 {
-                    var owner = _window;
-                    if (owner.Dispatcher.CheckAccess()) owner.Activate();
-                    else owner.Dispatcher.BeginInvoke((Action)(() => owner.Activate()));
+                    var window = _window;
+                    if (window.Dispatcher.CheckAccess()) window.Activate();
+                    else window.Dispatcher.BeginInvoke((Action)(() => window.Activate()));
                     return Result.Succeeded;
                 }
                 catch
@@ -76,7 +76,7 @@ namespace SELTERO.Addin.Commands
 
             var cfg = Config.Load();
             if (cfg.SoftwareRender)
-                System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+                System.Windows.Media.RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 
             // Run the WPF window on its own STA thread with its own Dispatcher.
             var api = new RevitApiHandler();

@@ -15,7 +15,7 @@ internal static class SecretProtector
         if (string.IsNullOrEmpty(plain)) return null;
         try
         {
-            var bytes = System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, DataProtectionScope.CurrentUser);
+            var bytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, DataProtectionScope.CurrentUser);
             return Prefix + Convert.ToBase64String(bytes);
         }
         catch
@@ -29,7 +29,7 @@ internal static class SecretProtector
         if (string.IsNullOrEmpty(stored) || !stored.StartsWith(Prefix, StringComparison.Ordinal)) return null;
         try
         {
-            var bytes = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(stored.Substring(Prefix.Length)), null, DataProtectionScope.CurrentUser);
+            var bytes = ProtectedData.Unprotect(Convert.FromBase64String(stored.Substring(Prefix.Length)), null, DataProtectionScope.CurrentUser);
             var str = Encoding.UTF8.GetString(bytes);
             return string.IsNullOrWhiteSpace(str) ? null : str;
         }

@@ -26,7 +26,7 @@ namespace SELTERO.Addin.Ui
         {
             InitializeComponent();
             _skills = new List<Skill>(SkillCatalog.All);
-            foreach (string n in notes ?? System.Linq.Enumerable.Empty<string>()) AddRow(n);
+            foreach (string n in notes ?? Enumerable.Empty<string>()) AddRow(n);
             if (_rows.Count == 0)
                 rows_panel.Children.Add(new TextBlock
                 {
@@ -73,7 +73,7 @@ namespace SELTERO.Addin.Ui
             {
                 Content = s.Label,
                 Margin = new Thickness(0, 0, 12, 2),
-                ToolTip = string.IsNullOrEmpty(s.Guidance) ? (object)null : s.Guidance,
+                ToolTip = string.IsNullOrEmpty(s.Guidance) ? null : s.Guidance,
             };
             row.ByKey[s.Key] = cb;
             return cb;
